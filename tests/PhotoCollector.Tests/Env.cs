@@ -103,6 +103,9 @@ namespace PhotoCollector.Tests
         protected readonly ConcurrentQueue<string> Events = new ConcurrentQueue<string>();
         protected int Progress;
 
+        /// <summary>The plugin's end: one image macro taking the href of every link.</summary>
+        protected const string Links = "#IMG_MACROS_1\n+//a\n$Attribute('href')\n#IMG_MACROS_END\n#PCP_END\n";
+
         protected Env()
         {
             Out = Path.Combine(Dir, "out");

@@ -9,8 +9,6 @@ namespace PhotoCollector.Tests
 {
     public class JobTests : Env
     {
-        const string Links = "#IMG_MACROS_1\n+//a\n$Attribute('href')\n#IMG_MACROS_END\n#PCP_END\n";
-
         [Fact]
         public void StartListsPcpFilesAndRescanFindsNewOnes()
         {

@@ -74,8 +74,7 @@ namespace PhotoCollector.Tests
             Assert.Equal("finished", await Run("#PCP\nURL={root}/h\nIsPaged=1\nPageQuery=?p={0}\nPageStart=0\nPageStep=1\n" +
                 "#HEADERS\n<'X-Token':'t1'>\n<'User-Agent':'Tester'>\n#HEADERS_END\n" +
                 "#COOKIES\n['session','abc','/','127.0.0.1']\n#COOKIES_END\n" +
-                "#COUNT_MACROS\n<'X-Count':'yes'>\n['cnt','1','/','127.0.0.1']\n+//b\n$Text\n~First\n#COUNT_MACROS_END\n" +
-                "#IMG_MACROS_1\n+//a\n$Attribute('href')\n#IMG_MACROS_END\n#PCP_END\n"));
+                "#COUNT_MACROS\n<'X-Count':'yes'>\n['cnt','1','/','127.0.0.1']\n+//b\n$Text\n~First\n#COUNT_MACROS_END\n" + Links));
 
             var count = Site.Hit("/h");
             Assert.Equal("yes", count["X-Count"]);
