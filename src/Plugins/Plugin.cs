@@ -64,14 +64,15 @@ namespace PhotoCollector.Plugins
                 {
                     case "Accept": request.Accept = pair.Value; break;
                     case "Connection": request.Connection = pair.Value; break;
-                    // Content-Length, Date and If-Modifed-Since are parsed from text, so a
+                    // Content-Length, Date and If-Modified-Since are parsed from text, so a
                     // malformed value throws here at request time and not at load time.
                     case "Content-Length": request.ContentLength = Int64.Parse(pair.Value); break;
                     case "Content-Type": request.ContentType = pair.Value; break;
                     case "Date": request.Date = DateTime.Parse(pair.Value); break;
                     case "Expect": request.Expect = pair.Value; break;
                     case "Host": request.Host = pair.Value; break;
-                    case "If-Modifed-Since": request.IfModifiedSince = DateTime.Parse(pair.Value); break;
+                    case "If-Modifed-Since":
+                    case "If-Modified-Since": request.IfModifiedSince = DateTime.Parse(pair.Value); break;
                     case "Referer": request.Referer = pair.Value; break;
                     case "Transfer-Encoding": request.TransferEncoding = pair.Value; break;
                     case "User-Agent": request.UserAgent = pair.Value; break;
@@ -115,7 +116,8 @@ namespace PhotoCollector.Plugins
 
                 if (line == "#DESCRIPTION")
                 {
-                    while (reader.ReadLine() != "#DESCRIPTION_END");
+                    // At the end of the file ReadLine gives null, which ends the load as a bad file.
+                    while ((reader.ReadLine() ?? throw new EndOfStreamException()) != "#DESCRIPTION_END");
                     return;
                 }
 
@@ -258,7 +260,8 @@ namespace PhotoCollector.Plugins
                     {
                         string attribute = Regex.Match(line, @"\$Attribute\('([\S]+)'\)").Groups[1].Value;
                         var result = new List<string>();
-                        foreach (var node in list)
+                        // A node without the attribute gives no link.
+                        foreach (var node in list.Where(n => n.Attributes[attribute] != null))
                             result.Add(node.Attributes[attribute].Value);
                         return result;
                     });

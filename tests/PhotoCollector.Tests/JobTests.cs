@@ -27,11 +27,12 @@ namespace PhotoCollector.Tests
         }
 
         [Fact]
-        public void PickingAPluginParsesItsNameAndParametersOrFails()
+        public async Task PickingAPluginParsesItsNameAndParametersOrFails()
         {
             Write("file.pcp", "#PCP\nName=Gallery\n#PARAMS\ntag=[]\nsize={'big'|'small'}\n#PARAMS_END\n#PCP_END\n");
             Write("number.pcp", "#PCP\nDelay=abc\n#PCP_END\n");
             Write("unended.pcp", "#PCP\nName=Unended\n");
+            Write("described.pcp", "#PCP\n#DESCRIPTION\nA gallery\n");
             var collector = new Collector();
 
             var plugin = Pick(collector, "file");
@@ -43,6 +44,9 @@ namespace PhotoCollector.Tests
 
             Assert.Throws<FileFormatException>(() => Pick(collector, "number"));
             Assert.Throws<FileFormatException>(() => Pick(collector, "unended"));
+            var described = Task.Run(() => Pick(collector, "described"));
+            Assert.Same(described, await Task.WhenAny(described, Task.Delay(10000)));
+            await Assert.ThrowsAsync<FileFormatException>(() => described);
         }
 
         [Fact]

@@ -27,6 +27,7 @@ namespace PhotoCollector.Tests
                 new[] { "+//a\n$Text\n@RegexMatch('(\\d)','t')", "1|2|" },
                 new[] { "+//a\n$Text\n@RegexMatch('(\\d)','t')\n@NonEmpty", "1|2" },
                 new[] { "+//a\n$Text\n@RegexMatch('\\d','f')", "One 1|Two 2" },
+                new[] { "+//a|//b\n$Attribute('href')", "/i/1.jpg|/i/2.jpg|/i/2.jpg" },
             };
             Write("macros.pcp", "#PCP\n" + string.Concat(cases.Select((c, i) =>
                 "#IMG_MACROS_" + i + "\n" + c[0] + "\n#IMG_MACROS_END\n")) + "#IMG_MACROS_9\n+//table\n$Text\n#IMG_MACROS_END\n#PCP_END\n");
@@ -72,7 +73,7 @@ namespace PhotoCollector.Tests
             Site.Picture("h1.jpg");
 
             Assert.Equal("finished", await Run("#PCP\nURL={root}/h\nIsPaged=1\nPageQuery=?p={0}\nPageStart=0\nPageStep=1\n" +
-                "#HEADERS\n<'X-Token':'t1'>\n<'User-Agent':'Tester'>\n#HEADERS_END\n" +
+                "#HEADERS\n<'X-Token':'t1'>\n<'User-Agent':'Tester'>\n<'If-Modified-Since':'2026-08-01T00:00:00Z'>\n#HEADERS_END\n" +
                 "#COOKIES\n['session','abc','/','127.0.0.1']\n#COOKIES_END\n" +
                 "#COUNT_MACROS\n<'X-Count':'yes'>\n['cnt','1','/','127.0.0.1']\n+//b\n$Text\n~First\n#COUNT_MACROS_END\n" + Links));
 
@@ -84,6 +85,7 @@ namespace PhotoCollector.Tests
             {
                 Assert.Equal("t1", page["X-Token"]);
                 Assert.Equal("Tester", page["User-Agent"]);
+                Assert.Equal("Sat, 01 Aug 2026 00:00:00 GMT", page["If-Modified-Since"]);
                 Assert.Equal("session=abc", page["Cookie"]);
                 Assert.Null(page["X-Count"]);
             }
