@@ -477,7 +477,7 @@ namespace PhotoCollector
                                                     result[j].Add(String.Format(
                                                                         "http://{0}{1}{2}",
                                                                         uri.Host,
-                                                                        uri.AbsolutePath,
+                                                                        uri.AbsolutePath.Substring(0, uri.AbsolutePath.LastIndexOf('/') + 1),
                                                                         image_refs[j].Substring(2))
                                                                  );
                                                 }

@@ -23,7 +23,7 @@ namespace PhotoCollector.Tests
     public sealed class Gallery : IDisposable
     {
         readonly HttpListener listener = new HttpListener();
-        public readonly string Root = "http://127.0.0.1:" + FreePort();
+        public readonly string Root;
         public readonly ConcurrentDictionary<string, string> Pages = new ConcurrentDictionary<string, string>();
         public readonly ConcurrentQueue<KeyValuePair<string, NameValueCollection>> Hits =
             new ConcurrentQueue<KeyValuePair<string, NameValueCollection>>();
@@ -37,8 +37,9 @@ namespace PhotoCollector.Tests
             return port;
         }
 
-        public Gallery()
+        public Gallery(int port = 0)
         {
+            Root = "http://127.0.0.1:" + (port == 0 ? FreePort() : port);
             listener.Prefixes.Add(Root + "/");
             listener.Start();
             Task.Run(async () =>

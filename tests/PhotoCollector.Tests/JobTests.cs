@@ -101,6 +101,21 @@ namespace PhotoCollector.Tests
         }
 
         [Fact]
+        public async Task DotSlashLinksAreTakenFromThePagesFolder()
+        {
+            // The code makes these links absolute on port 80, so the picture is served there.
+            using (var port80 = new Gallery(80))
+            {
+                Site.Serve("/i/list.html", "<a href='./dot.jpg'></a>");
+                port80.Picture("dot.jpg");
+
+                Assert.Equal("finished", await Run("#PCP\nURL={root}/i/list.html\n" + Links));
+            }
+
+            Assert.Equal(Pictures("dot.jpg"), Saved("site"));
+        }
+
+        [Fact]
         public async Task CancelEndsTheRunWithNothingSaved()
         {
             Site.Serve("/c", "<a href='{root}/i/c.jpg'></a>");
