@@ -184,9 +184,10 @@ namespace PhotoCollector
                                                    );
 
                     // Each run gets a new token source, so a cancellation left over from an
-                    // earlier run does not stop the new one.
-                    CancelTokenSrc = new CancellationTokenSource();
-                    var token = CancelTokenSrc.Token;
+                    // earlier run does not stop the new one. It replaces the current one only once
+                    // a worker has started, so a refused start keeps the running job's token.
+                    var tokenSrc = new CancellationTokenSource();
+                    var token = tokenSrc.Token;
 
                     // Paged sites first count their pages on PageWorker. Other sites go straight
                     // to CollectWorker with a page count of 1. The chain then runs Page, then
@@ -220,6 +221,8 @@ namespace PhotoCollector
                             throw;
                         }
                     }
+
+                    CancelTokenSrc = tokenSrc;
                 }
 
                 /// <summary>
@@ -755,7 +758,7 @@ namespace PhotoCollector
                         {
                             // Percent of pages done. For example, 4 pages give 25, 50, 75 and 100.
                             links = CollectAllLinks(arg.Plugin, arg.Url, arg.PagesCount, arg.Cancel, () => 
-                                worker.ReportProgress(++doneCounter * 100 / arg.PagesCount)
+                                worker.ReportProgress(Interlocked.Increment(ref doneCounter) * 100 / arg.PagesCount)
                             );
                         }
                         catch(OperationCanceledException)
@@ -841,7 +844,7 @@ namespace PhotoCollector
                         try
                         {
                             LoadImages(arg.Links, arg.SiteName, arg.NotFoundURL, arg.OutputPath
-                                , arg.Cancel, () => worker.ReportProgress(++doneCounter * 100 / arg.Links.Count));
+                                , arg.Cancel, () => worker.ReportProgress(Interlocked.Increment(ref doneCounter) * 100 / arg.Links.Count));
                         }
                         catch(OperationCanceledException)
                         {
@@ -869,7 +872,7 @@ namespace PhotoCollector
                         { 
                             DownloadingProgress(e.ProgressPercentage, 
                                 String.Format("{0}/{1} pictures downloaded.", 
-                                              e.ProgressPercentage * ImagesCount / 100+1, 
+                                              (e.ProgressPercentage * ImagesCount + 99) / 100, 
                                               ImagesCount
                                 )
                             );

@@ -290,6 +290,7 @@ namespace PhotoCollector
 			catch (Exception ex)
 			{
 				  ErrorHandling(ex);
+				  ToggleForm(true);
 			}
 		  }
 		}

@@ -54,7 +54,7 @@ namespace PhotoCollector
 					case 3:
 						// Reads the first two tail bytes as one ushort and the third byte
 						// separately, relying on little-endian order.
-						h ^= (ushort) (*(blockPointer));
+						h ^= *((ushort*) (blockPointer));
 						h ^= (uint) (*(pointer2 + 2)) << 16;
 						h *= m;
 						break;
