@@ -632,7 +632,8 @@ namespace PhotoCollector
                                         // the order of urls.
                                         lock (result)
                                         {
-                                            result.AddRange(image_refs);
+                                            // A "./" link is taken from this detail page's folder.
+                                            result.AddRange(image_refs.Select(r => r.StartsWith("./") ? new Uri(uri, r).AbsoluteUri : r));
                                         }
                                     }
                                 });

@@ -112,7 +112,14 @@ namespace PhotoCollector.Tests
                 Assert.Equal("finished", await Run("#PCP\nURL={root}/i/list.html\n" + Links));
             }
 
-            Assert.Equal(Pictures("dot.jpg"), Saved("site"));
+            // A detail page's ones are taken from its own folder.
+            Site.Serve("/d", "<a href='{root}/i/v1.html'></a>");
+            Site.Serve("/i/v1.html", "<img src='./deep.jpg'>");
+            Site.Picture("deep.jpg");
+            Assert.Equal("finished", await Run("#PCP\nURL={root}/d\nDeepScan=1\n" +
+                "#DEEP_IMG_MACROS_1\n+//img\n$Attribute('src')\n#DEEP_IMG_MACROS_END\n" + Links));
+
+            Assert.Equal(Pictures("dot.jpg", "deep.jpg"), Saved("site"));
         }
 
         [Fact]
