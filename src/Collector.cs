@@ -619,7 +619,7 @@ namespace PhotoCollector
 
                                     var webrequest = WebRequest.Create(uri);
 
-                                    using (var webresponse = (WebResponse)webrequest.GetResponse())
+                                    using (var webresponse = webrequest.GetResponse())
                                     using (var dataStream = webresponse.GetResponseStream())
                                     {
                                         HtmlDocument html = new HtmlDocument();
