@@ -405,15 +405,15 @@ namespace PhotoCollector.Plugins
             {
                 macros.Evaluator = new Command<IList<string>, int>(list =>
                 {
-                    var divisor = Regex.Match(line, @"~Divide\(([\d]+),'([cf])'\)");
-                    int count = Int32.Parse(divisor.Groups[1].Value);
-                    string flag = divisor.Groups[2].Value;
-                    int pages = Int32.Parse(list.First());
+                    var m = Regex.Match(line, @"~Divide\(([\d]+),'([cf])'\)");
+                    int divisor = Int32.Parse(m.Groups[1].Value);
+                    string flag = m.Groups[2].Value;
+                    int items = Int32.Parse(list.First());
                     // 'f' rounds down and 'c' rounds up, so 45 items with a divisor of 10 give 4
                     // with 'f' and 5 with 'c'. A divisor of 0 throws.
-                    if (flag == "f" || pages % count == 0)
-                        return pages / count;
-                    return pages / count + 1;
+                    if (flag == "f" || items % divisor == 0)
+                        return items / divisor;
+                    return items / divisor + 1;
                 });
                 return;
             }
